@@ -15,7 +15,7 @@ using Xunit;
 
 namespace MelvoTor.Tests
 {
-    /// <summary>Each test runs the real MainForm on a UI thread of its own, with the app data
+    /// <summary>Each test drives the real MainForm on the one UI thread, with the app data
     /// folder (XDG_CONFIG_HOME under Mono) in a new temporary folder.</summary>
     public class ShellTests
     {
@@ -55,7 +55,7 @@ namespace MelvoTor.Tests
         {
             for (var end = DateTime.Now.AddSeconds(20); !done(); Thread.Sleep(20))
             {
-                Assert.True(DateTime.Now < end, "timed out " + SynchronizationContext.Current + " " + string.Join(",", Application.OpenForms.OfType<MainForm>().Select(f => Find<WebView2>(f).CoreWebView2 + "/" + Find<WebView2>(f).Visible + "/" + Find<WebView2>(f).Controls[0].Text)));
+                Assert.True(DateTime.Now < end, "timed out");
                 Application.DoEvents();
             }
         }

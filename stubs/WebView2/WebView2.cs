@@ -10,7 +10,7 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class CoreWebView2Environment
     {
-        public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null)
+        public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder)
             => Task.FromResult(new CoreWebView2Environment());
     }
 
@@ -81,7 +81,7 @@ namespace Microsoft.Web.WebView2.WinForms
         public CoreWebView2 CoreWebView2 { get; private set; }
         public double ZoomFactor { get; set; } = 1.0;
 
-        public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
+        public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
             CoreWebView2 ??= new CoreWebView2(_page);
             return Task.CompletedTask;

@@ -203,7 +203,7 @@ namespace MelvoTor
         // ── hidden address screen ──
         private void ShowSetup(string err = null)
         {
-            _addr.Text = ReadUrl().Replace("http://", "").Replace("https://", "");
+            _addr.Text = ReadUrl().Replace("http://", ""); // https stays, or Normalize would make it http
             _err.Text = err ?? "";
             _err.Visible = !string.IsNullOrEmpty(err);
             _web.Visible = false;

@@ -171,6 +171,21 @@ namespace MelvoTor.Tests
             });
         }
 
+        [Fact]
+        public void CtrlShiftO_ConnectWithoutEditing_KeepsSavedHttpsAddress()
+        {
+            var url = "https://127.0.0.1:" + FreePort();
+            Save(url);
+            Shell(f =>
+            {
+                Until(() => ShowsLocal(f));
+                Press(f, Keys.Control | Keys.Shift | Keys.O);
+                Press(Find<TextBox>(Setup(f)), Keys.Enter);
+                Until(() => ShowsLocal(f));
+            });
+            Assert.Equal(url, File.ReadAllText(ServerTxt));
+        }
+
         [Theory]
         [InlineData("live")]
         [InlineData("dead")]   // falls back to the local server, and stays saved for the next boot

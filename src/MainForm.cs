@@ -127,8 +127,7 @@ namespace MelvoTor
         {
             try
             {
-                var h = new HttpClientHandler();
-                using var http = new HttpClient(h) { Timeout = TimeSpan.FromSeconds(2.5) };
+                using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(2.5) };
                 using var r = await http.GetAsync(url.TrimEnd('/') + "/api/auth/plutox/enabled");
                 // Any status below 500, including 401 or 404, counts as reachable, because only a
                 // dead or crashing server should trigger the fallback.
